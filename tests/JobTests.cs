@@ -9,11 +9,17 @@ using Xunit;
 
 // The mod keeps its channel and settings in statics, as one game process would: the tests run one
 // at a time in this one class.
-public class JobTests
+public class JobTests : IDisposable
 {
-    private static Game Start(string configJson = null)
+    private readonly string dir = Path.Combine(Path.GetTempPath(), "cad-" + Guid.NewGuid());
+
+    public void Dispose()
     {
-        var dir = Path.Combine(Path.GetTempPath(), "cad-" + Guid.NewGuid());
+        if (Directory.Exists(dir)) Directory.Delete(dir, true);
+    }
+
+    private Game Start(string configJson = null)
+    {
         if (configJson != null)
         {
             Directory.CreateDirectory(Path.Combine(dir, "ModConfig"));
@@ -140,14 +146,18 @@ public class JobTests
     [Fact]
     public void UnloadWhileCrawlingRestoresAndLetsGo()
     {
+        // Crawl ends with sit held, which leaves a swallow pending, and starts again.
         var game = Start();
+        game.Client.PressKey(GlKeys.Z);
+        game.Client.Act(EnumEntityAction.FloorSit, true);
+        game.Client.PressKey(GlKeys.Z);
         game.Client.PressKey(GlKeys.Z);
 
         game.Dispose();
         AssertStanding(Seen(game));
 
         game.Client.PressKey(GlKeys.Z);
-        game.Client.Act(EnumEntityAction.FloorSit, true);
+        game.Client.Act(EnumEntityAction.FloorSit, false);
         Assert.False(game.Client.LastActionBlocked);
         Assert.Empty(Seen(game).AnimManager.ActiveAnimationsByAnimCode);
     }
