@@ -118,7 +118,7 @@ namespace CrawlAndDive
                 // The named source lets the stop packet remove exactly this modifier without
                 // touching others on walkspeed.
                 if (msg.Start)
-                    agent.Stats.Set(SpeedStatKey, SpeedSource, CADServerConfig.CrawlSpeedDelta, persistent: true);
+                    agent.Stats.Set(SpeedStatKey, SpeedSource, CADServerConfig.CrawlSpeedDelta, persistent: false);
                 else
                     agent.Stats.Remove(SpeedStatKey, SpeedSource);
             }

@@ -33,18 +33,22 @@ namespace Vintagestory.API.Common
         public EntityStats Stats = new EntityStats();
     }
 
-    /// <summary>Stat modifiers by category, then by source.</summary>
+    /// <summary>Stat modifiers by category, then by source; Persistent names those a save keeps.</summary>
     public class EntityStats : Dictionary<string, Dictionary<string, float>>
     {
+        public readonly HashSet<string> Persistent = new HashSet<string>();
+
         public void Set(string category, string code, float value, bool persistent = false)
         {
             if (!TryGetValue(category, out var mods)) this[category] = mods = new Dictionary<string, float>();
             mods[code] = value;
+            if (persistent) Persistent.Add(category + "/" + code); else Persistent.Remove(category + "/" + code);
         }
 
         public void Remove(string category, string code)
         {
             if (TryGetValue(category, out var mods)) mods.Remove(code);
+            Persistent.Remove(category + "/" + code);
         }
     }
 }

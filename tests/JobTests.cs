@@ -90,6 +90,8 @@ public class JobTests : IDisposable
         Assert.Equal(Configs.DefaultCrawlSpeedDelta, e.Stats["walkspeed"]["cad_crawl"]);
         Assert.Equal(0.7, e.Properties.EyeHeight, 6);
         Assert.Equal(0.85f, e.Properties.CollisionBoxSize.Y, 6);
+        // A player who leaves while crawling must not come back slowed.
+        Assert.Empty(e.Stats.Persistent);
 
         game.Client.PressKey(GlKeys.Z);
         AssertStanding(e);
