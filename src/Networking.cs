@@ -1,10 +1,8 @@
-using System.Collections.Generic;
 using System.Linq;
 using ProtoBuf;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Datastructures; // MUST have for SyncedTreeAttribute/TreeAttribute
 using Vintagestory.API.Server;
 
 namespace CrawlAndDive
