@@ -149,7 +149,7 @@ namespace CrawlAndDive
         /// Stops any running locomotion animation whose code matches exactly or contains one of the
         /// substrings, case-insensitive; e.g. "SneakWalk" matches both lists.
         /// </summary>
-        private static void OnPurgeLocomotionServer(IServerPlayer fromPlayer, PurgeLocomotion e)
+        private static void OnPurgeLocomotionServer(IServerPlayer fromPlayer, PurgeLocomotion msg)
         {
             var am = fromPlayer?.Entity?.AnimManager;
             if (am == null) return;
