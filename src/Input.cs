@@ -112,7 +112,7 @@ namespace CrawlAndDive
                     return;
                 }
 
-                // SNEAK (IMPORTANT)
+                // SNEAK
                 if (action == EnumEntityAction.Sneak)
                 {
                     if (on)
